@@ -71,10 +71,12 @@ public sealed class FileSystemNode
     public int DescendantFileCount { get; set; }
     public int DescendantFolderCount { get; set; }
 
-    /// <summary>"C:\" + "x" gives "C:\x", "C:\a" + "x" gives "C:\a\x".</summary>
+    /// <summary>"C:\" + "x" gives "C:\x", "C:\a" + "x" gives "C:\a\x". A Windows-shaped parent keeps its
+    /// backslash on any system; other parents take the system's separator.</summary>
     public static string JoinPath(string parent, string name)
     {
         if (parent.Length == 0) return name;
-        return Path.EndsInDirectorySeparator(parent) ? parent + name : parent + Path.DirectorySeparatorChar + name;
+        if (parent[^1] is '\\' or '/') return parent + name;
+        return parent + (parent.Contains('\\') ? '\\' : Path.DirectorySeparatorChar) + name;
     }
 }
