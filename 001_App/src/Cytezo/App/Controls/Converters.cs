@@ -51,7 +51,7 @@ namespace Cytezo.App.Controls
         private void Raise()
         {
             foreach (var n in new[] { nameof(NameWidth), nameof(SizeWidth), nameof(FilesWidth), nameof(FoldersWidth),
-                                      nameof(TypeWidth), nameof(PercentWidth), nameof(ModifiedWidth), nameof(PathWidth), nameof(TotalWidth) })
+                                      nameof(TypeWidth), nameof(PercentWidth), nameof(ModifiedWidth), nameof(PathWidth), nameof(TotalWidth), Binding.IndexerName })
                 On(n);
             WidthsChanged?.Invoke(this, EventArgs.Empty);
         }
@@ -87,6 +87,24 @@ namespace Cytezo.App.Controls
         public object Convert(object value, Type t, object p, System.Globalization.CultureInfo c) =>
             value != null && (value is not string s || s.Length > 0) ? Visibility.Visible : Visibility.Collapsed;
         public object ConvertBack(object value, Type t, object p, System.Globalization.CultureInfo c) => Binding.DoNothing;
+    }
+
+    /// <summary>
+    /// The name column of a row: the header's NAME width less the tree's indent at the row's depth
+    /// (a TreeViewItem's expander column is 19 px per level), so every other column lines up with
+    /// its header. Values: the NAME width, the row's depth.
+    /// </summary>
+    public sealed class IndentedNameWidthConverter : IMultiValueConverter
+    {
+        public const double IndentPerLevel = 19;
+
+        public object Convert(object[] values, Type t, object p, System.Globalization.CultureInfo c) =>
+            values.Length == 2 && values[0] is double width && values[1] is int depth
+                ? new GridLength(Math.Max(ColumnLayout.Minimums[0] / 2, width - (depth + 1) * IndentPerLevel))
+                : new GridLength(ColumnLayout.Defaults[0]);
+
+        public object[] ConvertBack(object value, Type[] t, object p, System.Globalization.CultureInfo c) =>
+            throw new NotSupportedException();
     }
 
     public sealed class DoubleToGridLengthConverter : IValueConverter

@@ -623,7 +623,7 @@ public sealed partial class MainViewModel : INotifyPropertyChanged
             return;
         }
 
-        var isYellow = n.Model.RiskLevel == RiskLevel.Warning;
+        var isYellow = n.Model.RiskLevel == RiskLevel.Caution;
         var insideOneDrive = IsInCloudFolder(n.Model);
 
         var warning = isYellow ? "Mục được đánh dấu THẬN TRỌNG (vàng): xóa có thể ảnh hưởng ứng dụng, dữ liệu cache hoặc bộ cài đặt." : null;
@@ -741,8 +741,8 @@ public sealed partial class MainViewModel : INotifyPropertyChanged
 
     public static string RiskText(RiskLevel r) => r switch
     {
-        RiskLevel.Warning => "Thận trọng (vàng)",
-        RiskLevel.Blocked => "Không được xóa (cam)",
+        RiskLevel.Caution => "Thận trọng (vàng)",
+        RiskLevel.Protected => "Không được xóa (cam)",
         RiskLevel.Critical => "Hệ thống quan trọng (đỏ)",
         _ => "Bình thường"
     };
@@ -1496,7 +1496,7 @@ public sealed partial class MainViewModel : INotifyPropertyChanged
         var dirCount = deletable.Count(t => t.Model.IsDirectory);
         var fileCount = deletable.Count - dirCount;
         var totalBytes = deletable.Where(t => !t.Model.IsHardLink).Sum(t => Math.Max(0, t.Model.SizeBytes));
-        var hasYellow = deletable.Any(t => t.Model.RiskLevel == RiskLevel.Warning);
+        var hasYellow = deletable.Any(t => t.Model.RiskLevel == RiskLevel.Caution);
         var inCloud = deletable.Any(t => IsInCloudFolder(t.Model));
         var sample = string.Join(", ", deletable.Take(6).Select(t => t.Name)) + (deletable.Count > 6 ? $" … và {deletable.Count - 6:N0} mục khác" : "");
         var details_ = new List<KeyValuePair<string, string>>
