@@ -26,8 +26,7 @@ public class OperationRuleTests
         dir.ContainsUnknown = true;
         Assert.False(DeletePolicy.CanDelete(dir));
         dir.ContainsUnknown = false;
-        dir.ContainsProtected = true;
-        Assert.False(DeletePolicy.CanDelete(dir));
+        Assert.True(DeletePolicy.CanDelete(dir));
 
         Assert.True(DeletePolicy.CanDelete(RiskLevel.Caution));
         Assert.False(DeletePolicy.CanDelete(RiskLevel.Protected));

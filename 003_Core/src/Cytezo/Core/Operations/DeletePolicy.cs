@@ -1,7 +1,6 @@
 /*
  * Decides whether an entry may be deleted, renamed or written into. Protected and Critical entries
- * never may; neither may a folder the scan has not filled (its contents are not known) nor one
- * holding a protected entry, which would go with it.
+ * never may; neither may a folder the scan has not filled (its contents are not known).
  */
 using Cytezo.Core.Models;
 
@@ -22,8 +21,6 @@ public static class DeletePolicy
             return "Mục được bảo vệ (cam) — không được xóa hay đổi tên.";
         if (node.IsDirectory && (node.SubtreeUnknown || node.ContainsUnknown))
             return "Thư mục chưa quét xong — hãy quét đầy đủ trước khi xóa hay đổi tên.";
-        if (node.IsDirectory && node.ContainsProtected)
-            return "Thư mục chứa mục được bảo vệ — không thể xóa hay đổi tên.";
         return null;
     }
 }
