@@ -94,6 +94,33 @@ public sealed class MainViewModelJobTests : IDisposable
     }
 
     [Fact]
+    public async Task Refresh_rescans_the_root_and_keeps_what_was_expanded()
+    {
+        await _vm.ScanAsync(_dir);
+        Row("a").IsExpanded = true;
+        File.WriteAllBytes(P("d.bin"), new byte[1000]);
+
+        _vm.RefreshCommand.Execute(null);
+        await Until(() => !_vm.IsScanning && Root.Model.SizeBytes == 1145);
+
+        Assert.True(Row("a").IsExpanded);
+        Assert.Equal(2, Row("a").RealizedChildren.Count);
+    }
+
+    [Fact]
+    public async Task Stop_cancels_the_scan_and_says_so()
+    {
+        var scan = _vm.ScanAsync(_dir);
+        Assert.True(_vm.StopCommand.CanExecute(null));
+        _vm.StopCommand.Execute(null);
+        await scan;
+
+        Assert.False(_vm.IsScanning);
+        Assert.StartsWith("Đã dừng quét", _vm.Status);
+        Assert.NotEqual(145, _vm.RootNodes.SingleOrDefault()?.Model.SizeBytes);
+    }
+
+    [Fact]
     public async Task Refresh_branch_takes_in_a_new_file_and_updates_the_totals_above()
     {
         await _vm.ScanAsync(_dir);
