@@ -102,10 +102,10 @@ public sealed class ScanScreenTests : BunitContext
         Assert.Contains("Abbrechen", cut.Find(".tb-go").TextContent);
         cut.InvokeAsync(() => cut.FindComponent<ScanView>().Instance.OnGlobalKey("Escape", false));
         var scan = Services.GetRequiredService<ScanService>();
-        cut.WaitForAssertion(() => Assert.False(scan.IsScanning), TimeSpan.FromSeconds(20));
+        cut.WaitForAssertion(() => Assert.Contains("Bereit zum Scannen", cut.Markup), TimeSpan.FromSeconds(20));
+        Assert.False(scan.IsScanning);
         Assert.Null(scan.Root);
         Assert.Null(scan.Error);
-        Assert.Contains("Bereit zum Scannen", cut.Markup);
     }
 
     [Fact]
