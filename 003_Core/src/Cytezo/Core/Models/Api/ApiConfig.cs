@@ -5,7 +5,11 @@ namespace CyteZo.Core.Models.Api
 {
     public class ApiConfig
     {
-        public string BaseUrl => "https://portal.example";
+        // Point the client at another portal by setting CYTEZO_PORTAL_URL (an HTTP base URL).
+        // Unset or whitespace → the default portal; any other value is trimmed before use.
+        public string BaseUrl => string.IsNullOrWhiteSpace(Environment.GetEnvironmentVariable("CYTEZO_PORTAL_URL"))
+            ? "https://portal.example"
+            : Environment.GetEnvironmentVariable("CYTEZO_PORTAL_URL")!.Trim();
         public string ApiVersion { get; set; } = "v1";
         public string ApiUrl => $"{BaseUrl.TrimEnd('/')}/api/{ApiVersion}";
 
