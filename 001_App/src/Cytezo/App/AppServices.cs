@@ -1,6 +1,7 @@
 using CyteZo.App.Localization;
 using CyteZo.App.Services;
 using CyteZo.Core.Platform;
+using CyteZo.Core.Services;
 using Microsoft.Extensions.DependencyInjection;
 
 namespace CyteZo.App;
@@ -13,11 +14,22 @@ public static class AppServices
 {
     public static IServiceCollection AddCyteZoServices(this IServiceCollection services)
     {
-        services.AddSingleton<Localizer>();
+        // The language the configuration keeps.
+        services.AddSingleton(sp =>
+        {
+            var loc = new Localizer();
+            loc.SetCulture(sp.GetRequiredService<ConfigurationManager>().Config.Locale);
+            return loc;
+        });
         services.AddSingleton<ScanService>();
         services.AddSingleton<ElevationService>();
         services.AddSingleton<UpdateService>();
         services.AddSingleton<IVolumeProvider, DefaultVolumeProvider>();
+        services.AddSingleton<BackgroundServiceController>();
+        // Config migration needs to know where the installed Windows service reads its settings.
+        services.AddSingleton(sp => new ConfigurationManager(null, sp.GetRequiredService<BackgroundServiceController>().GetConfigLocation()));
+        services.AddSingleton<CyteZoApiClient>();
+        services.AddSingleton<MetricSyncService>();
         return services;
     }
 }

@@ -12,9 +12,6 @@ public class AppShell : ComponentBase, IDisposable
 {
     [Inject] private Localizer Loc { get; set; } = null!;
 
-    // SettingsView wird über ihren Namen gefunden, solange sie nicht in jedem Build steckt.
-    private static readonly Type? SettingsViewType = typeof(AppShell).Assembly.GetType("CyteZo.App.SettingsView");
-
     private string _view = "scan";
     private bool _dark;
 
@@ -27,9 +24,9 @@ public class AppShell : ComponentBase, IDisposable
         builder.OpenElement(0, "div");
         builder.AddAttribute(1, "class", "app " + (_dark ? "dark" : "light"));
         var navigate = EventCallback.Factory.Create<string>(this, Navigate);
-        if (_view == "settings" && SettingsViewType != null)
+        if (_view == "settings")
         {
-            builder.OpenComponent(2, SettingsViewType);
+            builder.OpenComponent<SettingsView>(2);
             builder.AddComponentParameter(3, "Dark", _dark);
             builder.AddComponentParameter(4, "OnToggleTheme", EventCallback.Factory.Create(this, ToggleTheme));
             builder.AddComponentParameter(5, "OnNavigate", navigate);

@@ -1,13 +1,19 @@
+using System.Drawing;
+using CyteZo.App.Localization;
 using CyteZo.App.Services;
 using CyteZo.App.Startup;
+using CyteZo.Core.Models.Api;
+using CyteZo.Core.Services;
+using Microsoft.Extensions.DependencyInjection;
 using Photino.Blazor;
 using Velopack;
 
 namespace CyteZo.App;
 
 /// <summary>
-/// Start of CyteZo: Velopack's install/update hook, the command line, the Windows start-up checks,
-/// the services and the Photino window that shows the root component. A failing start ends in
+/// Start of CyteZo: Velopack's install/update hook, the command line (or the service mode), the
+/// Windows start-up checks, the services, the locale and window placement from the configuration,
+/// the periodic sync and the Photino window that shows the root component. A failing start ends in
 /// CrashReporter (log + native message), not in a bare stack trace.
 /// </summary>
 public static class Program
@@ -17,33 +23,57 @@ public static class Program
     {
         VelopackApp.Build().Run();   // handles the installer's hook calls and exits for them
 
+        // The Windows service is this executable with --service --config-dir DIR: the periodic
+        // metric sync for that configuration, with no window.
+        if (BackgroundServiceController.ServiceConfigDirectory(args) is { } serviceDir)
+        {
+            BackgroundServiceController.RunService(serviceDir);
+            return;
+        }
+
         try
         {
             AppLaunch.Apply(args);
-
-            if (OperatingSystem.IsWindows())
-            {
-                LegacyShortcutCleanup.Run();
-                // Localizer's default culture until the configuration names one.
-                if (!WebView2Runtime.EnsureInstalled("de"))
-                {
-                    return;
-                }
-            }
 
             var builder = PhotinoBlazorAppBuilder.CreateDefault(args);
             builder.Services.AddCyteZoServices();
             builder.RootComponents.Add<AppShell>("app");
 
             var app = builder.Build();
+            var config = app.Services.GetRequiredService<ConfigurationManager>();
+            var loc = app.Services.GetRequiredService<Localizer>();   // in the configured language
+
+            if (OperatingSystem.IsWindows())
+            {
+                LegacyShortcutCleanup.Run();
+                if (!WebView2Runtime.EnsureInstalled(loc.Culture))
+                {
+                    return;
+                }
+            }
+
+            // Size and position as the window was last closed.
+            ApiConfig cfg = config.Config;
             app.MainWindow
                 .SetTitle("CyteZo")
                 .SetUseOsDefaultSize(false)
-                .SetSize(1280, 820)
-                .SetMinSize(900, 560)
-                .Center();
+                .SetSize(cfg.WindowWidth ?? 1280, cfg.WindowHeight ?? 820)
+                .SetMinSize(900, 560);
+            if (cfg.WindowLeft is int left && cfg.WindowTop is int top)
+                app.MainWindow.SetLocation(new Point(left, top));
+            else
+                app.MainWindow.Center();
+            app.MainWindow.RegisterWindowClosingHandler((_, _) =>
+            {
+                var w = app.MainWindow;
+                config.UpdateConfig(c => { c.WindowWidth = w.Width; c.WindowHeight = w.Height; c.WindowLeft = w.Left; c.WindowTop = w.Top; });
+                return false;   // closing goes on
+            });
             DialogService.Picker = start =>
                 app.MainWindow.ShowOpenFolder("CyteZo", start, false) is { Length: > 0 } picked ? picked[0] : null;
+
+            // The continuous metric schedule while the window is open.
+            _ = app.Services.GetRequiredService<MetricSyncService>().RunAsync(CancellationToken.None);
 
             AppDomain.CurrentDomain.UnhandledException += (_, e) => CrashReporter.Report("unhandled", (e.ExceptionObject as Exception)!);
             app.Run();
