@@ -70,9 +70,10 @@ public sealed class BackgroundServiceController
             return Task.FromResult<(bool, string?)>((false, "Windows only"));
 
         string binPath = $"\\\"{exe}\\\" {ServiceFlag} {ConfigDirFlag} \\\"{configDir.TrimEnd('\\')}\\\"";
+        // An installed service is stopped and pointed at the new command line, else created; then started.
         return RunElevatedAsync(
-            $"/c sc.exe stop {ServiceName} & sc.exe delete {ServiceName} & " +
-            $"sc.exe create {ServiceName} binPath= \"{binPath}\" start= auto DisplayName= \"CyteZo\" && sc.exe start {ServiceName}");
+            $"/c sc.exe stop {ServiceName} & (sc.exe config {ServiceName} binPath= \"{binPath}\" || " +
+            $"sc.exe create {ServiceName} binPath= \"{binPath}\" start= auto DisplayName= CyteZo) && sc.exe start {ServiceName}");
     }
 
     public Task<(bool Ok, string? Error)> UninstallAsync()
