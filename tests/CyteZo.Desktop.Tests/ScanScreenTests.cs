@@ -2,6 +2,7 @@ using System.Globalization;
 using CyteZo.App;
 using CyteZo.App.Services;
 using CyteZo.Core.Platform;
+using CyteZo.Core.Services;
 using Microsoft.AspNetCore.Components.Web;
 using Microsoft.Extensions.DependencyInjection;
 
@@ -28,6 +29,7 @@ public sealed class ScanScreenTests : BunitContext
         Write("docs/note.txt", 10);
         CultureInfo.CurrentCulture = CultureInfo.DefaultThreadCurrentCulture = CultureInfo.InvariantCulture;
         Services.AddCyteZoServices();
+        Services.AddSingleton(new ConfigurationManager(Path.Combine(_dir, "no-config")));   // defaults, never the user's
         Services.AddSingleton<IVolumeProvider>(new OneVolume(_dir));
         JSInterop.Mode = JSRuntimeMode.Loose;
         JSInterop.Setup<double[]>("cytezo.measure", _ => true).SetResult([600.0, 400.0]);
@@ -54,7 +56,14 @@ public sealed class ScanScreenTests : BunitContext
         cut.Find(".tb-path input").Input(_dir);
         cut.Find(".tb-min input").Change(minMb.ToString());
         cut.Find(".tb-go").Click();
+        return Done(cut);
+    }
+
+    // "Fertig" can show a poll (250 ms) before the view swaps the live snapshot for the final tree.
+    private static IRenderedComponent<AppShell> Done(IRenderedComponent<AppShell> cut)
+    {
         cut.WaitForAssertion(() => cut.Find(".status-state.done"), TimeSpan.FromSeconds(10));
+        Thread.Sleep(300);
         return cut;
     }
 
@@ -181,18 +190,18 @@ public sealed class ScanScreenTests : BunitContext
     }
 
     [Fact]
-    public void Keys_F5_rescans_CtrlF_focuses_the_filter_Esc_closes_the_menu()
+    public async Task Keys_F5_rescans_CtrlF_focuses_the_filter_Esc_closes_the_menu()
     {
         var cut = Render<AppShell>();
         var view = cut.FindComponent<ScanView>();
         cut.Find(".tb-path input").Input(_dir);
         cut.Find(".tb-min input").Change("0");
-        cut.InvokeAsync(() => view.Instance.OnGlobalKey("F5", false));
-        cut.WaitForAssertion(() => cut.Find(".status-state.done"), TimeSpan.FromSeconds(10));
-        cut.InvokeAsync(() => view.Instance.OnGlobalKey("f", true));
+        _ = cut.InvokeAsync(() => view.Instance.OnGlobalKey("F5", false));
+        Done(cut);
+        await cut.InvokeAsync(() => view.Instance.OnGlobalKey("f", true));
         Assert.Equal(".tree-toolbar .search input", JSInterop.VerifyInvoke("cytezo.focus").Arguments[0]);
         cut.Find(".tree-row").ContextMenu();
-        cut.InvokeAsync(() => view.Instance.OnGlobalKey("Escape", false));
+        await cut.InvokeAsync(() => view.Instance.OnGlobalKey("Escape", false));
         Assert.Empty(cut.FindAll(".ctx-menu"));
     }
 }
