@@ -26,7 +26,8 @@ public class OperationRuleTests
         dir.ContainsUnknown = true;
         Assert.False(DeletePolicy.CanDelete(dir));
         dir.ContainsUnknown = false;
-        Assert.True(DeletePolicy.CanDelete(dir));
+        dir.ContainsProtected = true;
+        Assert.False(DeletePolicy.CanDelete(dir));
 
         Assert.True(DeletePolicy.CanDelete(RiskLevel.Caution));
         Assert.False(DeletePolicy.CanDelete(RiskLevel.Protected));

@@ -1,6 +1,7 @@
 /*
  * Decides whether an entry may be deleted, renamed or written into. Protected and Critical entries
- * never may; neither may a folder the scan has not filled (its contents are not known).
+ * never may; neither may a folder the scan has not filled (its contents are not known) nor one
+ * holding a protected entry, which would go with it.
  */
 using Cytezo.Core.Models;
 
@@ -21,6 +22,8 @@ public static class DeletePolicy
             return "Mục được bảo vệ (cam) — không được xóa hay đổi tên.";
         if (node.IsDirectory && (node.SubtreeUnknown || node.ContainsUnknown))
             return "Thư mục chưa quét xong — hãy quét đầy đủ trước khi xóa hay đổi tên.";
+        if (node.IsDirectory && node.ContainsProtected)
+            return "Thư mục chứa mục được bảo vệ — không thể xóa hay đổi tên.";
         return null;
     }
 }
