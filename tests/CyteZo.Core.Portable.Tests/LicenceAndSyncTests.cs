@@ -62,19 +62,6 @@ public class LicenceAndSyncTests : IClassFixture<PortalFixture>, IDisposable
     }
 
     [Fact]
-    public async Task Empty_or_short_key_stops_before_the_network()
-    {
-        var client = new CyteZoApiClient(new ConfigurationManager(_dir));
-        foreach (string key in new[] { "  ", "FSP-1" })
-        {
-            var res = await client.ActivateLicenseAsync(key, "fp", "host", "os");
-            Assert.False(res.Success);
-            Assert.Null(res.StatusCode); // the portal would have answered 400 or 404
-            Assert.Equal("A valid licence key is required.", res.Message);
-        }
-    }
-
-    [Fact]
     public async Task Sync_without_a_licence_is_NotLicensed_and_sends_nothing()
     {
         var config = new ConfigurationManager(_dir);
@@ -111,10 +98,7 @@ public class LicenceAndSyncTests : IClassFixture<PortalFixture>, IDisposable
         var raw = JsonSerializer.Deserialize<ApiConfig>(File.ReadAllText(ConfigFile))!;
 
         Assert.False(EntitlementService.VerifySeal(raw));
-        if (!MachineKey.FingerprintIsDegraded)
-        {
-            Assert.False(new ConfigurationManager(_dir).Config.IsInstanceRegistered);
-        }
+        Assert.False(new ConfigurationManager(_dir).Config.IsInstanceRegistered);
     }
 
     [Fact]

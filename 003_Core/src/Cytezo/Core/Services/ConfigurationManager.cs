@@ -105,9 +105,9 @@ public sealed class ConfigurationManager
             config.ApiKey = _protector.Unprotect(config.ApiKey);
         }
 
-        // As in ConfigMigration: an activation whose seal does not verify here was made on
-        // another machine (unless the fingerprint is degraded) and does not count as activated.
-        if (config.IsInstanceRegistered && !MachineKey.FingerprintIsDegraded && !EntitlementService.VerifySeal(config))
+        // An activation whose seal does not verify here was not made by this machine's activation
+        // and does not count as activated.
+        if (config.IsInstanceRegistered && !EntitlementService.VerifySeal(config))
         {
             config.InstanceId = null;
             config.ApiKey = null;
