@@ -18,9 +18,6 @@ namespace CyteZo.Core.Services;
 /// </summary>
 public sealed class CyteZoApiClient
 {
-    /// <summary>Shortest licence key worth sending, as the settings screen checks it.</summary>
-    public const int MinimumKeyLength = 6;
-
     private static readonly JsonSerializerOptions Json = new(JsonSerializerDefaults.Web);
 
     private readonly ConfigurationManager _config;
@@ -37,11 +34,6 @@ public sealed class CyteZoApiClient
     /// </summary>
     public async Task<ApiResponse<ActivationData>> ActivateLicenseAsync(string licenseKey, string fingerprint, string hostname, string osVersion, CancellationToken ct = default)
     {
-        if (string.IsNullOrWhiteSpace(licenseKey) || licenseKey.Trim().Length < MinimumKeyLength)
-        {
-            return new ApiResponse<ActivationData> { Success = false, Message = "A valid licence key is required." };
-        }
-
         var body = new { licenseKey = licenseKey.Trim(), fingerprint, hostname, osVersion };
         ApiResponse<ActivationData> response = await SendAsync<ActivationData>("instances/activate", body, null, ct);
         if (!response.Success)
@@ -51,7 +43,7 @@ public sealed class CyteZoApiClient
 
         if (response.Data is not { InstanceId: > 0 } data || string.IsNullOrEmpty(data.ApiKey))
         {
-            return new ApiResponse<ActivationData> { Success = false, StatusCode = response.StatusCode, Message = "The portal's answer names no instance." };
+            return new ApiResponse<ActivationData> { Success = false, StatusCode = response.StatusCode, Message = "Die Antwort des Portals nennt keine Instanz." };
         }
 
         _config.UpdateConfig(c =>
@@ -94,7 +86,7 @@ public sealed class CyteZoApiClient
                 }
                 catch (OperationCanceledException) when (!ct.IsCancellationRequested)
                 {
-                    result = new ApiResponse<T> { Success = false, IsTransientError = true, Message = "The portal did not answer in time." };
+                    result = new ApiResponse<T> { Success = false, IsTransientError = true, Message = "Das Portal hat nicht rechtzeitig geantwortet." };
                 }
                 catch (HttpRequestException ex)
                 {
