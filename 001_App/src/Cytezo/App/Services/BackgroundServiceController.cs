@@ -1,7 +1,7 @@
 /*
  * Installs, removes and queries the Windows background service. The service is this app's own
  * executable started with "--service --config-dir <dir>": it runs the periodic metric sync for that
- * configuration directory with no window. Install and uninstall run sc.exe in one elevated command
+ * configuration directory with no window. Install and uninstall run net/sc.exe in one elevated command
  * (one UAC prompt). Elsewhere the service does not exist: IsSupported is false and the card is hidden.
  */
 using System.ComponentModel;
@@ -67,20 +67,21 @@ public sealed class BackgroundServiceController
     {
         string? exe = Environment.ProcessPath;
         if (!OperatingSystem.IsWindows() || string.IsNullOrEmpty(exe))
-            return Task.FromResult<(bool, string?)>((false, "Windows only"));
+            return Task.FromResult<(bool, string?)>((false, "Nur unter Windows"));
 
         string binPath = $"\\\"{exe}\\\" {ServiceFlag} {ConfigDirFlag} \\\"{configDir.TrimEnd('\\')}\\\"";
-        // An installed service is stopped and pointed at the new command line, else created; then started.
+        // An installed service is stopped (net stop waits for it) and pointed at the new command
+        // line, else created; then started.
         return RunElevatedAsync(
-            $"/c sc.exe stop {ServiceName} & (sc.exe config {ServiceName} binPath= \"{binPath}\" || " +
+            $"/c net stop {ServiceName} & (sc.exe config {ServiceName} binPath= \"{binPath}\" || " +
             $"sc.exe create {ServiceName} binPath= \"{binPath}\" start= auto DisplayName= CyteZo) && sc.exe start {ServiceName}");
     }
 
     public Task<(bool Ok, string? Error)> UninstallAsync()
     {
         if (!OperatingSystem.IsWindows())
-            return Task.FromResult<(bool, string?)>((false, "Windows only"));
-        return RunElevatedAsync($"/c sc.exe stop {ServiceName} & sc.exe delete {ServiceName}");
+            return Task.FromResult<(bool, string?)>((false, "Nur unter Windows"));
+        return RunElevatedAsync($"/c net stop {ServiceName} & sc.exe delete {ServiceName}");
     }
 
     /// <summary>The value after --config-dir in a service command line, quoted or not.</summary>
@@ -148,7 +149,7 @@ public sealed class BackgroundServiceController
             using var p = Process.Start(psi);
             if (p == null) return (false, "cmd.exe");
             await p.WaitForExitAsync();
-            return p.ExitCode == 0 ? (true, null) : (false, "sc.exe exit code " + p.ExitCode);
+            return p.ExitCode == 0 ? (true, null) : (false, "sc.exe Rückgabewert " + p.ExitCode);
         }
         catch (Win32Exception ex)
         {
