@@ -55,9 +55,22 @@ public sealed class DiskScanner
         Report(force: true);
         ScanDirectory(_root, entries, ancestors, token, minItemBytes);
 
-        _root.SortChildrenBySizeRecursive();
+        SortBySize(_root);
         Report(force: true);
         return _root;
+    }
+
+    // As SortChildrenBySizeRecursive, but under each node's lock: the UI may still be snapshotting.
+    private static void SortBySize(FSItem node)
+    {
+        lock (node)
+        {
+            node.Children.Sort(FSItem.BySizeDesc);
+        }
+        foreach (FSItem child in node.Children)
+        {
+            SortBySize(child);
+        }
     }
 
     private void ScanDirectory(FSItem node, List<FileSystemInfo> entries, List<FSItem> ancestors, CancellationToken token, long minItemBytes)
