@@ -15,11 +15,18 @@ public sealed class RelayCommand : ICommand
         _canExecute = canExecute;
     }
 
-    public event EventHandler? CanExecuteChanged;
+    private EventHandler? _changed;
+
+    // WPF also asks again on its own (focus, input), for commands the view model never raises.
+    public event EventHandler? CanExecuteChanged
+    {
+        add { _changed += value; CommandManager.RequerySuggested += value; }
+        remove { _changed -= value; CommandManager.RequerySuggested -= value; }
+    }
 
     public bool CanExecute(object? parameter) => _canExecute?.Invoke(parameter) ?? true;
 
     public void Execute(object? parameter) => _execute(parameter);
 
-    public void Raise() => CanExecuteChanged?.Invoke(this, EventArgs.Empty);
+    public void Raise() => _changed?.Invoke(this, EventArgs.Empty);
 }
