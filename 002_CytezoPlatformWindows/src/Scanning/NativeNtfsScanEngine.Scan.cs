@@ -43,11 +43,7 @@ public sealed partial class NativeNtfsScanEngine
                     if (ct.IsCancellationRequested && !Finished(native, 2000))
                     {
                         abandoned = true;
-                        _abandoned = native.ContinueWith(t =>
-                        {
-                            if (t.IsCompletedSuccessfully && t.Result == RcOk) Free(block + ResultOffset);
-                            NativeMemory.Free((void*)block);
-                        }, TaskScheduler.Default);
+                        _abandoned = FreeWhenDone(native, block);
                         ct.ThrowIfCancellationRequested();
                     }
                 }
@@ -62,7 +58,7 @@ public sealed partial class NativeNtfsScanEngine
                 ReportNativeProgress(progress, scanProgress, sw, full);
                 var batch = NativeRecordConverter.Convert((FsScanResult*)(block + ResultOffset), full, driveRoot, ct);
                 var tree = NativeRecordConverter.BuildTree(batch, ct, StatFile);
-                return new ScanResult(tree, batch.Nodes, batch.Errors, sw.Elapsed, Name);
+                return new ScanResult(tree, Subtree(tree), batch.Errors, sw.Elapsed, Name);
             }
             finally
             {
@@ -71,8 +67,31 @@ public sealed partial class NativeNtfsScanEngine
         }
         finally
         {
-            if (!abandoned) NativeMemory.Free((void*)block);
+            // A failure while the native call still runs must not free the block under it.
+            if (!abandoned && native.IsCompleted) NativeMemory.Free((void*)block);
+            else if (!abandoned) _abandoned = FreeWhenDone(native, block);
         }
+    }
+
+    private static unsafe Task FreeWhenDone(Task<int> native, nint block) => native.ContinueWith(t =>
+    {
+        if (t.IsCompletedSuccessfully && t.Result == RcOk) Free(block + ResultOffset);
+        NativeMemory.Free((void*)block);
+    }, TaskScheduler.Default);
+
+    /// <summary>The nodes under the scan root: the records of the rest of the volume are not part of the result.</summary>
+    private static List<FileSystemNode> Subtree(FileSystemNode root)
+    {
+        var nodes = new List<FileSystemNode>();
+        var stack = new Stack<FileSystemNode>();
+        stack.Push(root);
+        while (stack.Count > 0)
+        {
+            FileSystemNode n = stack.Pop();
+            nodes.Add(n);
+            foreach (FileSystemNode c in n.ChildNodes) stack.Push(c);
+        }
+        return nodes;
     }
 
     /// <summary>Waits up to <paramref name="ms"/>; a faulted call counts as finished and throws when its result is read.</summary>
