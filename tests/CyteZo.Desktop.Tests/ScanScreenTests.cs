@@ -9,6 +9,8 @@ using Microsoft.Extensions.DependencyInjection;
 namespace CyteZo.Desktop.Tests;
 
 // The scan screen as the window shows it: AppShell with the app's own service registration.
+// AppLaunch is static: every class that renders AppShell runs in one collection.
+[Collection("AppShell")]
 public sealed class ScanScreenTests : BunitContext
 {
     private readonly string _dir = Directory.CreateTempSubdirectory("cytezo-ui-").FullName;

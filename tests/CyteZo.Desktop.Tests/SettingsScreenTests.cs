@@ -24,6 +24,7 @@ public sealed class PortalOnLoopback : IAsyncLifetime
 }
 
 // The settings screen as the window shows it: AppShell, the app's own registration, a config folder of its own.
+[Collection("AppShell")]
 public sealed class SettingsScreenTests : BunitContext, IClassFixture<PortalOnLoopback>
 {
     private readonly string _cfgDir = Directory.CreateTempSubdirectory("cytezo-settings-").FullName;
