@@ -16,7 +16,6 @@ public sealed class ThemeService
     {
         new ThemeInfo("light", "Sáng", "#2563EB"),
         new ThemeInfo("dark", "Tối", "#111827"),
-        new ThemeInfo("forest", "Rừng xanh", "#15803D"),
     };
 
     public string Current { get; private set; } = All[0].Id;
