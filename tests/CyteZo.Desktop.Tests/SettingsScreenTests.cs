@@ -2,30 +2,13 @@ using CyteZo.App;
 using CyteZo.Core.Platform;
 using CyteZo.Core.Services;
 using CyteZo.Core.Utils;
-using CyteZo.Portal;
-using Microsoft.AspNetCore.Builder;
+using CyteZo.Core.Portable.Tests;
 using Microsoft.Extensions.DependencyInjection;
 
 namespace CyteZo.Desktop.Tests;
 
-/// <summary>The portal stand-in on a free loopback port, named to the client by CYTEZO_PORTAL_URL.</summary>
-public sealed class PortalOnLoopback : IAsyncLifetime
-{
-    private WebApplication? _app;
-
-    public async Task InitializeAsync()
-    {
-        _app = PortalApp.Build(["--urls", "http://127.0.0.1:0"]);
-        await _app.StartAsync();
-        Environment.SetEnvironmentVariable("CYTEZO_PORTAL_URL", _app.Urls.First());
-    }
-
-    public async Task DisposeAsync() => await _app!.DisposeAsync();
-}
-
-// The settings screen as the window shows it: AppShell, the app's own registration, a config folder of its own.
 [Collection("AppShell")]
-public sealed class SettingsScreenTests : BunitContext, IClassFixture<PortalOnLoopback>
+public sealed class SettingsScreenTests : BunitContext, IClassFixture<PortalFixture>
 {
     private readonly string _cfgDir = Directory.CreateTempSubdirectory("cytezo-settings-").FullName;
     private const string Volume = "/data";
@@ -37,7 +20,7 @@ public sealed class SettingsScreenTests : BunitContext, IClassFixture<PortalOnLo
         public StringComparer IdentifierComparer => StringComparer.Ordinal;
     }
 
-    public SettingsScreenTests(PortalOnLoopback _)
+    public SettingsScreenTests(PortalFixture _)
     {
         Services.AddCyteZoServices();
         Services.AddSingleton(new ConfigurationManager(_cfgDir));
