@@ -75,6 +75,11 @@ public static class Program
             // The continuous metric schedule while the window is open.
             _ = app.Services.GetRequiredService<MetricSyncService>().RunAsync(CancellationToken.None);
 
+            // One update check at start on an installed copy; the settings screen shows its result.
+            var updates = app.Services.GetRequiredService<UpdateService>();
+            if (updates.IsSupported)
+                _ = updates.CheckAsync();
+
             AppDomain.CurrentDomain.UnhandledException += (_, e) => CrashReporter.Report("unhandled", (e.ExceptionObject as Exception)!);
             app.Run();
         }
