@@ -71,6 +71,22 @@ public class LicenceAndSyncTests : IClassFixture<PortalFixture>, IDisposable
     }
 
     [Fact]
+    public void A_change_saved_by_the_window_survives_a_later_save_of_the_service()
+    {
+        var window = new ConfigurationManager(_dir);
+        var service = new ConfigurationManager(_dir);
+
+        window.UpdateConfig(c => { c.AutoSyncEnabled = false; c.MonitoredVolumes = ["/data"]; });
+        service.UpdateConfig(c => c.LastSyncTime = DateTime.UtcNow);
+
+        ApiConfig saved = new ConfigurationManager(_dir).Config;
+        Assert.False(saved.AutoSyncEnabled);
+        Assert.Equal(["/data"], saved.MonitoredVolumes);
+        Assert.NotNull(saved.LastSyncTime);
+        Assert.False(service.Config.AutoSyncEnabled);
+    }
+
+    [Fact]
     public void A_seal_made_on_another_machine_does_not_verify_and_does_not_activate()
     {
         File.WriteAllText(ConfigFile, ForeignActivation(DateTime.UtcNow));

@@ -55,11 +55,27 @@ public sealed class ConfigurationManager
 
     public string GetConfigDirectory() => _directory;
 
-    /// <summary>Applies <paramref name="change"/> and saves; false (logged) when the file can't be written.</summary>
+    /// <summary>
+    /// Reads the file again, so what another manager on this folder saved (the window or the
+    /// background service) counts here.
+    /// </summary>
+    public void Reload()
+    {
+        lock (_gate)
+        {
+            Config = Load();
+        }
+    }
+
+    /// <summary>
+    /// Applies <paramref name="change"/> to what is on disk and saves; false (logged) when the file
+    /// can't be written.
+    /// </summary>
     public bool UpdateConfig(Action<ApiConfig> change)
     {
         lock (_gate)
         {
+            Reload();
             change(Config);
             try
             {

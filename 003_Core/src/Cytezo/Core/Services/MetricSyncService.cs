@@ -78,8 +78,9 @@ public sealed class MetricSyncService
     }
 
     /// <summary>
-    /// The periodic schedule: every <see cref="ApiConfig.SyncIntervalMinutes"/> a tick reports when
-    /// auto-sync is on, an instance is registered and <see cref="IsReportDue"/> says so.
+    /// The periodic schedule: every <see cref="ApiConfig.SyncIntervalMinutes"/> a tick reads the
+    /// current file and reports when auto-sync is on, an instance is registered and
+    /// <see cref="IsReportDue"/> says so.
     /// </summary>
     public async Task RunAsync(CancellationToken ct)
     {
@@ -87,6 +88,7 @@ public sealed class MetricSyncService
         {
             try
             {
+                _config.Reload();   // the window or the service may have changed the file since
                 ApiConfig config = _config.Config;
                 if (config.AutoSyncEnabled && config.IsInstanceRegistered
                     && IsReportDue(config, MonitoredVolumes(), DateTime.UtcNow, _volumes.IdentifierComparer))
