@@ -146,9 +146,32 @@ public sealed class ScanScreenTests : BunitContext
         Assert.Equal("4 Treffer", Text(cut.Find(".match-count")));   // videos, movie.mkv, clip.mp4, tiny.txt
         Assert.Equal(["videos", "movie.mkv", "clip.mp4", "tiny.txt"], Rows(cut));
         Assert.Equal(4, cut.FindAll(".tn-label mark").Count);
+        cut.Find(".tree-row").ContextMenu();
+        cut.FindAll(".ctx-item").First(b => b.TextContent.Contains("Alle zuklappen")).Click();
+        Assert.Equal(["videos"], Rows(cut));
+        cut.Find(".tree-row").ContextMenu();
+        cut.FindAll(".ctx-item").First(b => b.TextContent.Contains("Alle aufklappen")).Click();
+        Assert.Equal(4, Rows(cut).Length);
         cut.Find(".search input").KeyDown(Key.Escape);
         Assert.Empty(cut.FindAll(".match-count"));
         Assert.Equal(3, Rows(cut).Length);
+    }
+
+    // The filter of a running scan is made again at each poll; a folder closed by hand stays closed.
+    [Fact]
+    public void A_folder_closed_in_the_filter_of_a_running_scan_stays_closed()
+    {
+        var cut = Render<AppShell>();
+        cut.Find(".tb-path input").Input("/");
+        cut.Find(".tb-min input").Change("0");
+        cut.Find(".tb-go").Click();
+        cut.Find(".search input").Input("e");
+        string path = "";
+        cut.WaitForAssertion(() => path = cut.FindAll(".tree-row").First(r => r.QuerySelector(".chev.open") != null).GetAttribute("title")!, TimeSpan.FromSeconds(20));
+        cut.InvokeAsync(() => cut.Find($".tree-row[title='{path}'] .chev").Click());
+        Thread.Sleep(600);
+        Assert.DoesNotContain("open", cut.Find($".tree-row[title='{path}'] .chev").ClassName);
+        Services.GetRequiredService<ScanService>().Cancel();
     }
 
     [Fact]

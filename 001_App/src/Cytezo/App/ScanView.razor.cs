@@ -805,6 +805,7 @@ public class ScanView : ComponentBase, IAsyncDisposable
     private void OnQueryInput(ChangeEventArgs e)
     {
         _query = e.Value?.ToString() ?? "";
+        _filtered = null;             // neuer Suchbegriff — alte Aufklappungen verwerfen
         RecomputeFilter();
     }
 
@@ -823,10 +824,15 @@ public class ScanView : ComponentBase, IAsyncDisposable
 
     private void RecomputeFilter()
     {
-        _filterExpanded.Clear();      // Aufklappung ist je Suchbegriff neu — alte Aufklappungen verwerfen
+        // Aufklappung ist je Suchbegriff neu; rechnet der laufende Scan denselben Begriff nach, bleiben von Hand zugeklappte Ordner zu
+        var closed = new List<string>();
+        void Walk(FSItem x) { if (x.Children.Count > 0 && !_filterExpanded.Contains(x.FullPath)) closed.Add(x.FullPath); foreach (var c in x.Children) Walk(c); }
+        if (_filtered != null) Walk(_filtered);
+        _filterExpanded.Clear();
         _matchCount = 0;
         if (!Filtering || _display == null) { _filtered = null; return; }
         _filtered = FilterNode(_display, _query.Trim(), isRoot: true);
+        _filterExpanded.ExceptWith(closed);
     }
 
     /// <summary>Snapshot-Kopie nur der Teilbäume mit Treffern; Kinder stehen bei sortiertem
@@ -919,13 +925,14 @@ public class ScanView : ComponentBase, IAsyncDisposable
         if (_ctxItem != null)
         {
             var node = (Scan.Root != null ? FindNode(Scan.Root, _ctxItem.FullPath) : null) ?? _ctxItem;
+            var set = Filtering ? _filterExpanded : _expanded;
             int count = 0;
             void Walk(FSItem x)
             {
                 if (count > 20000) return;
                 if (x.IsDirectory && x.Children.Count > 0)
                 {
-                    _expanded.Add(x.FullPath);
+                    set.Add(x.FullPath);
                     count++;
                     foreach (var c in x.Children) Walk(c);
                 }
@@ -937,7 +944,8 @@ public class ScanView : ComponentBase, IAsyncDisposable
 
     private void CtxCollapseAll()
     {
-        void Walk(FSItem x) { _expanded.Remove(x.FullPath); foreach (var c in x.Children) Walk(c); }
+        var set = Filtering ? _filterExpanded : _expanded;
+        void Walk(FSItem x) { set.Remove(x.FullPath); foreach (var c in x.Children) Walk(c); }
         if (_ctxItem != null) Walk(_ctxItem);
         CloseCtx();
     }
