@@ -1,4 +1,4 @@
-// Stand-in for 001_App/wwwroot/index.html, the page the Photino window loads: the same stylesheet
+// Stand-in for src/Cytezo/App/wwwroot/index.html, the page the Photino window loads: the same stylesheet
 // and script of the app, with the server's Blazor script in place of the WebView one, and the
 // app's root component rendered interactively (without prerendering, as in the window).
 using CyteZo.App;

@@ -1,4 +1,4 @@
-// Stand-in for the Photino window of CyteZo (001_App, Program: PhotinoBlazorAppBuilder + window).
+// Stand-in for the Photino window of CyteZo (src/Cytezo/App/Program.cs: PhotinoBlazorAppBuilder + window).
 // Photino's native library needs glibc 2.38, so on older Linux the screens run here instead: the
 // app's own root component (AppShell) as a Blazor interactive server component, the app's own
 // wwwroot as static files, and the app's own service registration (AddCyteZoServices).
@@ -19,7 +19,7 @@ var app = builder.Build();
 AppLaunch.Apply(args);   // the same command line as the app: a folder, --scan-path, --min
 DialogService.Picker = ZenityFolder;
 
-string appWwwroot = Path.GetFullPath(Path.Combine(builder.Environment.ContentRootPath, "..", "..", "001_App", "wwwroot"));
+string appWwwroot = Path.GetFullPath(Path.Combine(builder.Environment.ContentRootPath, "..", "..", "src", "Cytezo", "App", "wwwroot"));
 app.UseStaticFiles(new StaticFileOptions { FileProvider = new PhysicalFileProvider(appWwwroot) });
 app.UseAntiforgery();
 app.MapStaticAssets();
