@@ -20,16 +20,16 @@ public sealed class SystemPaths
 
     private static SystemPaths FromEnvironment()
     {
-        string F(Environment.SpecialFolder folder)
+        string FolderPath(Environment.SpecialFolder folder)
         {
             try { return Environment.GetFolderPath(folder); }
             catch { return string.Empty; }
         }
-        var windows = F(Environment.SpecialFolder.Windows);
+        var windows = FolderPath(Environment.SpecialFolder.Windows);
         // Takes the drive letter and colon from the Windows folder, e.g. "D:\Windows" gives "D:",
         // and falls back to "C:" when that path is empty or has no drive letter.
         var systemDrive = windows.Length >= 2 && windows[1] == ':' ? windows[..2] : "C:";
-        var profile = F(Environment.SpecialFolder.UserProfile);
+        var profile = FolderPath(Environment.SpecialFolder.UserProfile);
         string users;
         try
         {
@@ -49,9 +49,9 @@ public sealed class SystemPaths
         return new SystemPaths
         {
             WindowsRoot = windows,
-            ProgramFiles = F(Environment.SpecialFolder.ProgramFiles),
-            ProgramFilesX86 = F(Environment.SpecialFolder.ProgramFilesX86),
-            ProgramData = F(Environment.SpecialFolder.CommonApplicationData),
+            ProgramFiles = FolderPath(Environment.SpecialFolder.ProgramFiles),
+            ProgramFilesX86 = FolderPath(Environment.SpecialFolder.ProgramFilesX86),
+            ProgramData = FolderPath(Environment.SpecialFolder.CommonApplicationData),
             UsersRoot = users,
             SystemDrive = systemDrive,
             TempRoot = temp

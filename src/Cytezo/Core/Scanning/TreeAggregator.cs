@@ -162,9 +162,9 @@ public static class TreeAggregator
             }
 
         // Each task owns a disjoint directory subtree.
-        System.Threading.Tasks.Parallel.ForEach(dirs, b => ClassifySubtree(
-            b,
-            b.HasExplicitPath ? b.FullPath : FileSystemNode.JoinPath(rootPath, b.Name),
+        System.Threading.Tasks.Parallel.ForEach(dirs, dir => ClassifySubtree(
+            dir,
+            dir.HasExplicitPath ? dir.FullPath : FileSystemNode.JoinPath(rootPath, dir.Name),
             classifier));
     }
 

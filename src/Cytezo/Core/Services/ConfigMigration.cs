@@ -42,7 +42,7 @@ public static class ConfigMigration
         }
 
         service ??= ServiceConfigLocation.Unknown;
-        string? clearAttempted = null;
+        string? legacyFile = null;
 
         try
         {
@@ -51,13 +51,13 @@ public static class ConfigMigration
                 return Ok(targetDir, Result.NothingToDo, "same or no legacy directory");
             }
 
-            clearAttempted = Path.Combine(legacyDir, ConfigFileName);
+            legacyFile = Path.Combine(legacyDir, ConfigFileName);
             string target = Path.Combine(targetDir, ConfigFileName);
 
-            if (!File.Exists(clearAttempted))
+            if (!File.Exists(legacyFile))
             {
                 // The old file is gone; an earlier run may have set a better copy aside.
-                return RecoverArchived(legacyDir, clearAttempted, targetDir, target);
+                return RecoverArchived(legacyDir, legacyFile, targetDir, target);
             }
 
             // While the service may still be reading the old directory, the config stays there.
@@ -65,10 +65,10 @@ public static class ConfigMigration
                 || (service.State == ServiceConfigLocation.Kind.Known && PathEquals(service.Directory, legacyDir)))
             {
                 string deferredDetail = "service on old directory";
-                if (File.Exists(target) && Better(clearAttempted, target) == target && !SameContent(clearAttempted, target))
+                if (File.Exists(target) && Better(legacyFile, target) == target && !SameContent(legacyFile, target))
                 {
-                    ArchiveAside(clearAttempted, SupersededSuffix);
-                    CopyAtomic(target, clearAttempted);
+                    ArchiveAside(legacyFile, SupersededSuffix);
+                    CopyAtomic(target, legacyFile);
                     deferredDetail += "; folded the better config from the new location back into it";
                 }
 
@@ -83,14 +83,14 @@ public static class ConfigMigration
             {
                 status = Result.Reconciled;
 
-                int legacyRank = ActivationRank(clearAttempted);
+                int legacyRank = ActivationRank(legacyFile);
                 int targetRank = ActivationRank(target);
                 string rankNote = " (activation rank: old " + legacyRank + ", new " + targetRank + ")";
 
-                if (Better(clearAttempted, target) == clearAttempted)
+                if (Better(legacyFile, target) == legacyFile)
                 {
                     ArchiveAside(target, SupersededSuffix);
-                    CopyAtomic(clearAttempted, target);
+                    CopyAtomic(legacyFile, target);
                     detail = "old config won" + rankNote;
                 }
                 else
@@ -100,7 +100,7 @@ public static class ConfigMigration
             }
             else
             {
-                CopyAtomic(clearAttempted, target);
+                CopyAtomic(legacyFile, target);
                 status = Result.Migrated;
                 detail = "copied forward";
             }
@@ -108,7 +108,7 @@ public static class ConfigMigration
             // Failing to archive the old file does not fail the migration; the next run retries.
             try
             {
-                ArchiveAside(clearAttempted, MigratedSuffix, move: true);
+                ArchiveAside(legacyFile, MigratedSuffix, move: true);
             }
             catch (Exception ex)
             {
@@ -122,7 +122,7 @@ public static class ConfigMigration
         catch (Exception ex)
         {
             bool blocked = false;
-            try { blocked = clearAttempted != null && File.Exists(clearAttempted); } catch { }
+            try { blocked = legacyFile != null && File.Exists(legacyFile); } catch { }
             return new Outcome
             {
                 ActiveDirectory = blocked ? legacyDir : targetDir,
@@ -143,9 +143,9 @@ public static class ConfigMigration
     /// Handles the case where the old file is gone: a set-aside copy that beats the
     /// current configuration is restored to the new location.
     /// </summary>
-    private static Outcome RecoverArchived(string legacyDir, string clearAttempted, string targetDir, string target)
+    private static Outcome RecoverArchived(string legacyDir, string legacyFile, string targetDir, string target)
     {
-        string? archived = BestArchivedCopy(legacyDir, clearAttempted);
+        string? archived = BestArchivedCopy(legacyDir, legacyFile);
         if (archived == null)
         {
             return Ok(targetDir, Result.NothingToDo, "no legacy config");
@@ -169,12 +169,12 @@ public static class ConfigMigration
     /// <summary>
     /// The best set-aside copy that names at least a licence, or <c>null</c>.
     /// </summary>
-    private static string? BestArchivedCopy(string legacyDir, string clearAttempted)
+    private static string? BestArchivedCopy(string legacyDir, string legacyFile)
     {
         string? best = null;
         try
         {
-            string name = Path.GetFileName(clearAttempted);
+            string name = Path.GetFileName(legacyFile);
             foreach (string file in Directory.EnumerateFiles(legacyDir, name + ".*"))
             {
                 string suffix = Path.GetFileName(file).Substring(name.Length);

@@ -14,7 +14,6 @@ using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
 using System.Windows;
 using Cytezo.Core.Abstractions;
-using Cytezo.Core.Classification;
 using Cytezo.Core.Models;
 using Cytezo.Core.Scanning;
 using Cytezo.Platform.Windows.Disk;
@@ -111,7 +110,7 @@ public sealed partial class NativeNtfsScanEngine : IScanEngine
         catch (BadImageFormatException e) { throw new InvalidOperationException("Cytezo.Scanner.Native.dll không phải bản x64 hợp lệ.", e); }
         // Only ABI version 2 is accepted; any other value fails before _abiChecked is set, so the
         // next call checks again.
-        if (abi != 2) throw new InvalidOperationException($"Cytezo.Scanner.Native.dll ABI {abi} không khớp (cần 2).");
+        if (abi != ExpectedAbiVersion) throw new InvalidOperationException($"Cytezo.Scanner.Native.dll ABI {abi} không khớp (cần 2).");
         _abiChecked = true;
     }
 }
@@ -167,7 +166,7 @@ internal static partial class NativeRecordConverter
             batch.Errors.AddRange(failed);
         }
         ct.ThrowIfCancellationRequested();
-        TreeAggregator.ClassifyRisk(root, (SystemRiskClassifier?)null);
+        TreeAggregator.ClassifyRisk(root, null);
         // Aggregation comes after the size fill, so folder totals include looked-up sizes.
         TreeAggregator.Aggregate(root);
         return root;
