@@ -29,23 +29,23 @@ public class Icon : ComponentBase {
   [Parameter]
   public string? Style { get; set; }
 
-  protected override void BuildRenderTree(RenderTreeBuilder __builder) {
-    var __inv = CultureInfo.InvariantCulture;
+  protected override void BuildRenderTree(RenderTreeBuilder builder) {
+    var ci = CultureInfo.InvariantCulture;
     var filled = Name == "spark";
-    __builder.OpenElement(0, "svg");
-    __builder.AddAttribute(1, "width", Size.ToString(__inv));
-    __builder.AddAttribute(2, "height", Size.ToString(__inv));
-    __builder.AddAttribute(3, "viewBox", "0 0 24 24");
-    __builder.AddAttribute(4, "fill", filled ? "currentColor" : "none");
-    __builder.AddAttribute(5, "stroke", filled ? "none" : "currentColor");
-    __builder.AddAttribute(6, "stroke-width", Stroke.ToString(__inv));
-    __builder.AddAttribute(7, "stroke-linecap", "round");
-    __builder.AddAttribute(8, "stroke-linejoin", "round");
-    __builder.AddAttribute(9, "class", Class);
-    __builder.AddAttribute(10, "aria-hidden", "true");
-    __builder.AddAttribute(11, "style", Style);
-    __builder.AddContent(12, (MarkupString)Inner());
-    __builder.CloseElement();
+    builder.OpenElement(0, "svg");
+    builder.AddAttribute(1, "width", Size.ToString(ci));
+    builder.AddAttribute(2, "height", Size.ToString(ci));
+    builder.AddAttribute(3, "viewBox", "0 0 24 24");
+    builder.AddAttribute(4, "fill", filled ? "currentColor" : "none");
+    builder.AddAttribute(5, "stroke", filled ? "none" : "currentColor");
+    builder.AddAttribute(6, "stroke-width", Stroke.ToString(ci));
+    builder.AddAttribute(7, "stroke-linecap", "round");
+    builder.AddAttribute(8, "stroke-linejoin", "round");
+    builder.AddAttribute(9, "class", Class);
+    builder.AddAttribute(10, "aria-hidden", "true");
+    builder.AddAttribute(11, "style", Style);
+    builder.AddContent(12, (MarkupString)Inner());
+    builder.CloseElement();
   }
 
   /// <summary>

@@ -51,7 +51,7 @@ public class ScanView : ComponentBase, IAsyncDisposable
     private FSItem? _ctxItem;
     private double _ctxX, _ctxY;
 
-    private VolumeInfo? _curVol => _volumes.FirstOrDefault(v => v.Identifier == _selVolId) ?? _volumes.FirstOrDefault();
+    private VolumeInfo? CurrentVolume => _volumes.FirstOrDefault(v => v.Identifier == _selVolId) ?? _volumes.FirstOrDefault();
 
     private FSItem? VizRoot => _display == null ? null
         : (_vizRootPath == null ? _display : FindNode(_display, _vizRootPath) ?? _display);
@@ -86,7 +86,7 @@ public class ScanView : ComponentBase, IAsyncDisposable
         builder.AddAttribute(3, "class", "appbar scanbar");
         builder.AddMarkupContent(4, "<div class=\"brand\"><span class=\"brand-mark\"><img src=\"assets/cytezo-mark.svg\" alt=\"CyteZo\"></span>\n<span class=\"brand-name\">CyteZo</span></div>");
 
-        var cur = _curVol;
+        var cur = CurrentVolume;
         builder.OpenElement(5, "div");
         builder.AddAttribute(6, "class", "select tb-vol");
         builder.OpenElement(7, "button");
@@ -784,7 +784,7 @@ public class ScanView : ComponentBase, IAsyncDisposable
     {
         if (_vizRootPath == null) return _expanded;
         var set = new HashSet<string>(_expanded);
-        for (var cur = (string?)_vizRootPath; !string.IsNullOrEmpty(cur); cur = Path.GetDirectoryName(cur))
+        for (var cur = _vizRootPath; !string.IsNullOrEmpty(cur); cur = Path.GetDirectoryName(cur))
         {
             set.Add(cur);
             if (string.Equals(cur, rootPath, StringComparison.OrdinalIgnoreCase)) break;
@@ -848,10 +848,10 @@ public class ScanView : ComponentBase, IAsyncDisposable
             if (fc != null) (kids ??= new()).Add(fc);
         }
         if (!match && kids == null && !isRoot) return null;
-        var c2 = new FSItem { Name = node.Name, FullPath = node.FullPath, IsDirectory = node.IsDirectory, SizeBytes = node.SizeBytes, ErrorCount = node.ErrorCount, State = node.State };
-        if (kids != null) foreach (var k in kids) c2.Children.Add(k);
-        if (node.IsDirectory && c2.Children.Count > 0) _filterExpanded.Add(node.FullPath);
-        return c2;
+        var copy = new FSItem { Name = node.Name, FullPath = node.FullPath, IsDirectory = node.IsDirectory, SizeBytes = node.SizeBytes, ErrorCount = node.ErrorCount, State = node.State };
+        if (kids != null) foreach (var k in kids) copy.Children.Add(k);
+        if (node.IsDirectory && copy.Children.Count > 0) _filterExpanded.Add(node.FullPath);
+        return copy;
     }
 
     // --- Visualisierung ---

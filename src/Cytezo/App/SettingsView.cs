@@ -433,7 +433,7 @@ public class SettingsView : ComponentBase
             control.AddAttribute(1, "style", "display:flex; gap:6px");
             foreach (var culture in CyteZo.App.Localization.Localizer.Cultures)
             {
-                var code = culture.Item1;
+                var code = culture.Code;
                 control.OpenElement(2, "button");
                 control.AddAttribute(3, "class", "btn " + (Loc.Culture == code ? "btn-primary" : ""));
                 control.AddAttribute(4, "style", "padding:6px 12px");

@@ -68,10 +68,9 @@ public sealed class UpdateService
             // A null result means there is no newer release. Either way the earlier pending update
             // is replaced.
             _pending = await _mgr.CheckForUpdatesAsync();
-            var result = _pending == null
+            return LastResult = _pending == null
                 ? UpdateCheckResult.UpToDate()
                 : UpdateCheckResult.Available(_pending.TargetFullRelease.Version.ToString());
-            return LastResult = result;
         }
         catch (Exception ex)
         {

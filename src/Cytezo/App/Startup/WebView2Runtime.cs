@@ -108,7 +108,7 @@ internal static class WebView2Runtime
     {
         // Checks the 32-bit view of the machine key, then the native machine key, then the
         // per-user key; the first one with a usable version wins.
-        foreach (var (root, sx) in new[]
+        foreach (var (root, subKey) in new[]
         {
             (Registry.LocalMachine, @"SOFTWARE\WOW6432Node\" + ClientKey),
             (Registry.LocalMachine, @"SOFTWARE\" + ClientKey),
@@ -117,7 +117,7 @@ internal static class WebView2Runtime
         {
             try
             {
-                using var k = root.OpenSubKey(sx);
+                using var k = root.OpenSubKey(subKey);
                 if (k?.GetValue("pv") is string pv && !string.IsNullOrEmpty(pv) && pv != "0.0.0.0")
                 {
                     return true;
