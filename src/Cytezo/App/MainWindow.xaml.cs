@@ -230,11 +230,10 @@ public partial class MainWindow : Window
                 FontWeight = FontWeights.Normal,
                 ToolTip = t.Name,
             };
-            var id = t.Id;
             item.Click += (_, _) =>
             {
-                App.ThemeService.Apply(id);
-                if (!_settings.Update(s => s.Theme = id))
+                App.ThemeService.Apply(t.Id);
+                if (!_settings.Update(s => s.Theme = t.Id))
                     _vm.Status = "Không lưu được lựa chọn giao diện (settings.json).";
                 ThemeButton.IsChecked = false;
             };
@@ -247,7 +246,7 @@ public partial class MainWindow : Window
     //      climbing to the item under the cursor so a click on the row text counts too.
     void ResultsList_PreviewMouseLeftButtonUp(object sender, MouseButtonEventArgs e)
     {
-        if ((e.OriginalSource as DependencyObject) is not { } origin) return;
+        if (e.OriginalSource is not DependencyObject origin) return;
         if (ItemsControl.ContainerFromElement(ResultsList, origin) is not ListBoxItem item) return;
         if (item.DataContext is not SearchResultItem result) return;
 

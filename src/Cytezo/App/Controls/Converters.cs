@@ -52,12 +52,12 @@ namespace Cytezo.App.Controls
         {
             foreach (var n in new[] { nameof(NameWidth), nameof(SizeWidth), nameof(FilesWidth), nameof(FoldersWidth),
                                       nameof(TypeWidth), nameof(PercentWidth), nameof(ModifiedWidth), nameof(PathWidth), nameof(TotalWidth), Binding.IndexerName })
-                On(n);
+                OnProp(n);
             WidthsChanged?.Invoke(this, EventArgs.Empty);
         }
 
         public event System.ComponentModel.PropertyChangedEventHandler? PropertyChanged;
-        private void On([CallerMemberName] string? n = null) =>
+        private void OnProp([CallerMemberName] string? n = null) =>
             PropertyChanged?.Invoke(this, new System.ComponentModel.PropertyChangedEventArgs(n));
     }
 

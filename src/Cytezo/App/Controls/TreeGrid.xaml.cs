@@ -233,7 +233,7 @@ public partial class TreeGrid : System.Windows.Controls.UserControl
     // Ctrl toggles the clicked node, Shift selects a range from the anchor;
     // with Ctrl held a following lasso adds to the current selection.
     TreeViewItem? clicked = FindAncestor<TreeViewItem>(origin);
-    TreeNodeViewModel? node = (clicked as FrameworkElement)?.DataContext as TreeNodeViewModel;
+    TreeNodeViewModel? node = clicked?.DataContext as TreeNodeViewModel;
     ModifierKeys mods = Keyboard.Modifiers;
     bool lassoMod = (mods & (ModifierKeys.Control | ModifierKeys.Shift)) != 0;
     if (node is not null && _vm is not null && clicked is not null)
@@ -427,10 +427,9 @@ public partial class TreeGrid : System.Windows.Controls.UserControl
   void Grip_DragDelta(object sender, System.Windows.Controls.Primitives.DragDeltaEventArgs e)
   {
     if (sender is not System.Windows.Controls.Primitives.Thumb { Tag: { } tag }) return;
-    if (!int.TryParse(tag.ToString(), out int side)) return;
+    if (!int.TryParse(tag.ToString(), out int column)) return;
     var layout = ColumnLayout.Current;
-    double width = layout[side];
-    layout.SetWidth(side, width + e.HorizontalChange);
+    layout.SetWidth(column, layout[column] + e.HorizontalChange);
   }
 
   void Grip_DragCompleted(object sender, System.Windows.Controls.Primitives.DragCompletedEventArgs e)
@@ -442,8 +441,8 @@ public partial class TreeGrid : System.Windows.Controls.UserControl
   void Grip_MouseDoubleClick(object sender, MouseButtonEventArgs e)
   {
     if (sender is not System.Windows.Controls.Primitives.Thumb { Tag: { } tag }) return;
-    if (!int.TryParse(tag.ToString(), out int side)) return;
-    ColumnLayout.Current.SetWidth(side, ColumnLayout.Defaults[side]);
+    if (!int.TryParse(tag.ToString(), out int column)) return;
+    ColumnLayout.Current.SetWidth(column, ColumnLayout.Defaults[column]);
     ColumnsChanged?.Invoke(this, EventArgs.Empty);
     e.Handled = true;
   }

@@ -859,8 +859,7 @@ public sealed partial class MainViewModel : INotifyPropertyChanged
         if (n.Model.HasExplicitPath) n.Model.FullPath = newPath;
         if (n.Model.IsDirectory) RewriteExplicitDescendantPaths(n.Model, oldPath, newPath);
         // Re-apply paths and risk classification to the renamed subtree off the UI thread.
-        var renamed = n.Model;
-        await Task.Run(() => TreeAggregator.ApplyPathsAndRisk(renamed));
+        await Task.Run(() => TreeAggregator.ApplyPathsAndRisk(n.Model));
         TreeAggregator.RefreshContainmentUpwards(n.Model.Parent);
         n.NotifyIdentityChangedRecursive();
         n.Parent?.ResortChild(n);
@@ -1048,16 +1047,15 @@ public sealed partial class MainViewModel : INotifyPropertyChanged
             // Resolve the Type column once per distinct extension, on one STA thread, instead of
             // once per row.
             var extensions = await Task.Run(() => Retry(() => CollectExtensions(root)));
-            var residual = await RunOnStaThread(() =>
+            var (typeNames, folderType) = await RunOnStaThread(() =>
             {
                 var names = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
                 foreach (var ext in extensions)
                 {
                     names[ext] = TypeNameForExtension(ext);
                 }
-                return (names, Shown: SafeShellTypeName("folder", true) ?? "File folder");
+                return (names, FolderType: SafeShellTypeName("folder", true) ?? "File folder");
             });
-            var (residualNames, residualFolder) = residual;
             var progress = new Progress<long>(rows =>
                 Status = $"Đang xuất CSV… {rows.ToString("N0", Culture)} dòng");
             var count = await Task.Run(() =>
@@ -1067,10 +1065,10 @@ public sealed partial class MainViewModel : INotifyPropertyChanged
                 {
                     if (n.IsDirectory)
                     {
-                        return residualFolder;
+                        return folderType;
                     }
                     var ext = Path.GetExtension(n.Name);
-                    return residualNames.TryGetValue(ext, out var tn)
+                    return typeNames.TryGetValue(ext, out var tn)
                         ? tn
                         : FileTypeClassifier.GetDisplayLabel(n);
                 }, progress, CancellationToken.None);
@@ -1367,7 +1365,7 @@ public sealed partial class MainViewModel : INotifyPropertyChanged
 
     private void RaiseCommands()
     {
-        foreach (var c in new[] { (ICommand)RefreshCommand, StopCommand, ScanSelectedCommand,
+        foreach (var c in new[] { RefreshCommand, StopCommand, ScanSelectedCommand,
                 RefreshBranchCommand, DeleteForeverCommand, RecycleCommand,
                 OpenCommand, OpenLocationCommand, CopyPathCommand, PropertiesCommand,
                 RenameCommand, NewFolderCommand, ExportCommand, LargestFilesCommand })
@@ -1407,7 +1405,7 @@ public sealed partial class MainViewModel : INotifyPropertyChanged
         if (SelectedNode is null || !target.Contains(SelectedNode))
             FocusNode(target.FirstOrDefault());
     }
-    public IReadOnlyCollection<TreeNodeViewModel> SnapshotSelection() => _multi.Count > 0 ? _multi.ToList() : (SelectedNode is null ? (IReadOnlyCollection<TreeNodeViewModel>)Array.Empty<TreeNodeViewModel>() : new[] { SelectedNode });
+    public IReadOnlyCollection<TreeNodeViewModel> SnapshotSelection() => _multi.Count > 0 ? _multi.ToList() : (SelectedNode is null ? Array.Empty<TreeNodeViewModel>() : new[] { SelectedNode });
     public void SelectAllVisible()
     {
         var rows = VisibleRows(); if (rows.Count == 0) return; SetMulti(rows); if (SelectedNode is null) FocusNode(rows[0]);
@@ -1499,7 +1497,7 @@ public sealed partial class MainViewModel : INotifyPropertyChanged
         var hasYellow = deletable.Any(t => t.Model.RiskLevel == RiskLevel.Caution);
         var inCloud = deletable.Any(t => IsInCloudFolder(t.Model));
         var sample = string.Join(", ", deletable.Take(6).Select(t => t.Name)) + (deletable.Count > 6 ? $" … và {deletable.Count - 6:N0} mục khác" : "");
-        var details_ = new List<KeyValuePair<string, string>>
+        var confirmDetails = new List<KeyValuePair<string, string>>
         {
             new("Đã chọn", $"{deletable.Count:N0} mục ({dirCount:N0} thư mục, {fileCount:N0} tệp)"),
             new("Tổng dung lượng", TreeNodeViewModel.FormatSize(totalBytes)),
@@ -1507,7 +1505,7 @@ public sealed partial class MainViewModel : INotifyPropertyChanged
         };
         if (skipped.Count > 0)
         {
-            details_.Add(new("Bỏ qua", $"{skipped.Count:N0} mục được bảo vệ / chưa quét xong (sẽ không bị xóa)"));
+            confirmDetails.Add(new("Bỏ qua", $"{skipped.Count:N0} mục được bảo vệ / chưa quét xong (sẽ không bị xóa)"));
         }
         string? warning = hasYellow ? "Vùng chọn có mục THẬN TRỌNG (vàng): xóa có thể ảnh hưởng ứng dụng, dữ liệu cache hoặc bộ cài đặt." : null;
         if (inCloud)
@@ -1523,7 +1521,7 @@ public sealed partial class MainViewModel : INotifyPropertyChanged
                 : "Bạn có thể khôi phục lại các mục này từ Thùng rác của Windows.",
             Tone = forever ? DialogTone.Danger : hasYellow ? DialogTone.Warning : DialogTone.Info,
             ConfirmText = forever ? $"Xóa vĩnh viễn {deletable.Count:N0} mục" : $"Chuyển {deletable.Count:N0} mục vào Thùng rác",
-            Details = details_,
+            Details = confirmDetails,
             Warning = warning,
             AcknowledgeText = forever ? "Tôi hiểu thao tác này không thể hoàn tác." : hasYellow ? "Tôi đã kiểm tra và vẫn muốn xóa các mục thận trọng." : null,
         };
@@ -1536,7 +1534,6 @@ public sealed partial class MainViewModel : INotifyPropertyChanged
         int lastIdx = deletable.Select(t => rows.IndexOf(t)).DefaultIfEmpty(-1).Max();
         TreeNodeViewModel? successor = rows.Skip(lastIdx + 1).FirstOrDefault(r => !targetModels.Any(m => r.Model == m || IsAncestor(m, r.Model)))
                                        ?? rows.Take(Math.Max(0, lastIdx)).LastOrDefault(r => !targetModels.Any(m => r.Model == m || IsAncestor(m, r.Model)));
-        var successService = successor;
 
         var deleted = 0; long deletedBytes = 0;
         var errors = new List<string>();
@@ -1580,9 +1577,9 @@ public sealed partial class MainViewModel : INotifyPropertyChanged
             IsBusy = false;
         }
 
-        if (successService != null && RootNodes.Count > 0)
+        if (successor != null && RootNodes.Count > 0)
         {
-            Select(successService, true);
+            Select(successor, true);
         }
         else
         {
